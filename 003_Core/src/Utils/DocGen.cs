@@ -301,11 +301,12 @@ namespace Core.Utils
             return bol_ok;
         }
         /// <summary>
-        /// Encrypts this instance; currently does nothing and returns true.
+        /// Encrypts the files (Files and NewFiles, less the removed ones) into the document's stream, else into its file name.
         /// </summary>
         /// <returns></returns>
         public bool Encrypt()
         {
+            writeXMLDoc(new Dictionary<string, string>());
 
             return true;
         }
@@ -513,7 +514,33 @@ namespace Core.Utils
         /// </summary>
         public void UpdateFiles()
         {
+            if (!_bol_needsupdate)
+            {
+                return;
+            }
 
+            // Files that are not marked keep their encrypted content.
+            var dic_cf = new Dictionary<string, string>();
+            Stream input = _file ?? new FileStream(_filename, FileMode.Open, FileAccess.Read);
+            input.Seek(0, SeekOrigin.Begin);
+            XmlReader xr = XmlReader.Create(input, new XmlReaderSettings { XmlResolver = null, CloseInput = _file == null });
+            while (xr.ReadToFollowing("Item"))
+            {
+                dic_cf[xr.GetAttribute("Filename")] = xr.GetAttribute("CF");
+            }
+            xr.Close();
+
+            foreach (cDocument d in _lst_docs)
+            {
+                if (d.Update)
+                {
+                    dic_cf.Remove(new cEncrypt().EncryptString128Bit(d.Fullname, _k));
+                    d.LastModificationDate = new FileInfo(d.Fullname).LastWriteTime;
+                    d.Update = false;
+                }
+            }
+            writeXMLDoc(dic_cf);
+            _bol_needsupdate = false;
         }
         /// <summary>
         /// Adds a new file that will be added by next encrypting.
@@ -774,6 +801,104 @@ namespace Core.Utils
             {
                 _lst_docs.Clear();
             }
+        }
+        private void writeXMLDoc(Dictionary<string, string> EncryptedFiles)
+        {
+            cSupport cs = new cSupport();
+            cEncrypt me = new cEncrypt();
+            List<cDocument> lst_all = new List<cDocument>();
+            string str_author = string.IsNullOrEmpty(_author) ? " " : _author;
+
+            lst_all.AddRange(_lst_docs);
+            lst_all.AddRange(_lst_new);
+            lst_all.RemoveAll(d => _dic_del.ContainsKey(d.Fullname));
+
+            _str_h = str_author + _int_to.ToString();
+            foreach (cDocument d in lst_all)
+            {
+                d.Permission = d.Permission ?? new cPermission();
+                _str_h += d.Permission.ToString();
+            }
+
+            MemoryStream ms = new MemoryStream();
+            XmlWriter xw = XmlWriter.Create(ms, new XmlWriterSettings { Indent = true });
+            xw.WriteStartElement("docs");
+            xw.WriteAttributeString("version", new[] { "1.0", "1.1", "1.2", "", "1.3" }[(int)_ctype]);
+            if (_UID != null)
+            {
+                xw.WriteAttributeString("UID", _UID);
+            }
+            xw.WriteAttributeString("creator", me.EncryptString128Bit(str_author, _k));
+            xw.WriteAttributeString("date", _int_to.ToString());
+            if (_ctype == CrypType.pwd)
+            {
+                xw.WriteAttributeString("FileHash", me.EncryptString128Bit(cs.createHash(_pwd), _k));
+            }
+            else if (_ctype == CrypType.key)
+            {
+                xw.WriteAttributeString("FileHash", _email);
+            }
+            xw.WriteAttributeString("F", me.EncryptString128Bit(cs.createHash(_str_h), _k));
+
+            foreach (cDocument d in lst_all)
+            {
+                string str_name = me.EncryptString128Bit(d.Fullname, _k);
+                string str_cf;
+
+                if (!EncryptedFiles.TryGetValue(str_name, out str_cf))
+                {
+                    byte[] buf = File.ReadAllBytes(d.Fullname);
+                    MemoryStream content = new MemoryStream(buf);
+
+                    switch (_ctype)
+                    {
+                        case CrypType.pwd:
+                            str_cf = me.EncryptString128Bit(buf, _pwd + cs.createHash(_pwd + "%"));
+                            break;
+                        case CrypType.key:
+                            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
+                            rsa.FromXmlString(_key);
+                            str_cf = me.Encrypt(rsa, ref content);
+                            break;
+                        case CrypType.cert:
+                            str_cf = me.Encrypt(ref _cert, ref content);
+                            break;
+                        case CrypType.sDocInit:
+                            str_cf = me.EncryptString128Bit(buf, _pwd);
+                            break;
+                    }
+                }
+
+                xw.WriteStartElement("Item");
+                xw.WriteAttributeString("Filename", str_name);
+                xw.WriteAttributeString("Displayname", me.EncryptString128Bit(d.DisplayName, _k));
+                xw.WriteAttributeString("Sourcedir", d.SourceDir);
+                xw.WriteAttributeString("remark", me.EncryptString128Bit(string.IsNullOrEmpty(d.Remark) ? " " : d.Remark, _k));
+                xw.WriteAttributeString("Perms", d.Permission.ToString());
+                xw.WriteAttributeString("FileInfo", d.LastModificationDate.Ticks.ToString());
+                xw.WriteAttributeString("folder", d.Folder);
+                xw.WriteAttributeString("AltView", d.AlternativView ? "1" : "0");
+                xw.WriteAttributeString("CF", str_cf);
+                xw.WriteEndElement();
+            }
+            xw.WriteEndElement();
+            xw.Close();
+
+            if (_file != null)
+            {
+                _file.SetLength(0);
+                _file.Write(ms.ToArray(), 0, (int)ms.Length);
+                _file.Flush();
+                _file.Seek(0, SeekOrigin.Begin);
+            }
+            else
+            {
+                File.WriteAllBytes(_filename, ms.ToArray());
+            }
+
+            _lst_docs = lst_all;
+            _lst_new.Clear();
+            _dic_del.Clear();
         }
         private string GetEMail()
         {

@@ -184,7 +184,10 @@ namespace Core.Utils
 
         public bool CheckPIN(string PIN, string KeyFile)
         {
-            var rs = CheckPIN(PIN, KeyFile);
+            var xmlDocument = new XmlDocument();
+            xmlDocument.LoadXml(KeyFile);
+            var pinNode = xmlDocument.DocumentElement.SelectSingleNode("Item");
+            var rs = new cSupport().createHash(PIN) == pinNode.Attributes["File"].Value;
 
             return rs;
         }
@@ -284,7 +287,7 @@ namespace Core.Utils
             attribute.Value = hashPIN;
             xmlNode.Attributes.Append(attribute);
             attribute = document.CreateAttribute("public");
-            attribute.Value = Convert.ToString(Convert.ToInt32(_public));
+            attribute.Value = Convert.ToString(_public);
             xmlNode.Attributes.Append(attribute);
             attribute = document.CreateAttribute("EMail");
             attribute.Value = helper.EncryptString(_mail.ToLower(), _pin + createNumber());

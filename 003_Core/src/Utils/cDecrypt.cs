@@ -43,6 +43,7 @@ namespace Core.Utils
 
 
                 int bytelength_mem = objCryptoStreamInput.Read(vbytresult, 0, vbytresult.Length);
+                Array.Resize(ref vbytresult, bytelength_mem);
                 objCryptoStreamInput.FlushFinalBlock();
 
                 objMemoryStreamInput.Close();

@@ -100,16 +100,23 @@ namespace Core.Utils
         }
         public bool ReplaceFile(cDocument File, string Folder)
         {
-            return false;
+            var index = _lst_docs.FindIndex(d => d.Fullname == File.Fullname);
+            if (index < 0)
+                return false;
+
+            File.Folder = Folder;
+            _size = _size - _lst_docs[index].Filesize + File.Filesize;
+            _lst_docs[index] = File;
+            return true;
         }
         private bool ContainsDocument(string Fullname)
         {
-            return false;
+            return _lst_docs.Exists(d => d.Fullname == Fullname);
         }
 
         private bool FindUpdated()
         {
-            return false;
+            return _lst_docs.Exists(d => System.IO.File.Exists(d.Fullname) && System.IO.File.GetLastWriteTime(d.Fullname) > d.LastModificationDate);
         }
     }
 }

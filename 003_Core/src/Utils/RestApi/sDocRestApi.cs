@@ -18,7 +18,7 @@ namespace Core.Utils.RestApi
         public static async Task<GetKeyResponse> GetPublicKey(string email)
         {
             var request = new RestRequest("GetKey/{hash}", Method.GET);
-            request.AddUrlSegment(segmentName: "hash", value: GetEmailHash(email));
+            request.AddUrlSegment("hash", GetEmailHash(email));
             var response = await s_Client.ExecuteTaskAsync<GetKeyResponse>(request);
 
             return await Task.FromResult(response.Data);
@@ -33,7 +33,7 @@ namespace Core.Utils.RestApi
         public static async Task<GetStatusResponse> GetPublicKeyStatus(string UID)
         {
             var request = new RestRequest("GetStatus/{uid}", Method.GET);
-            request.AddUrlSegment(segmentName: "uid", value: UID);
+            request.AddUrlSegment("uid", UID);
             var response = await s_Client.ExecuteTaskAsync<GetStatusResponse>(request);
 
             return await Task.FromResult(response.Data);
@@ -42,7 +42,7 @@ namespace Core.Utils.RestApi
         public static async Task<CheckKeyResponse> CheckPublicKey(string email)
         {
             var request = new RestRequest("CheckKey/{hash}", Method.GET);
-            request.AddUrlSegment(segmentName: "hash", value: GetEmailHash(email));
+            request.AddUrlSegment("hash", GetEmailHash(email));
             var response = await s_Client.ExecuteTaskAsync<CheckKeyResponse>(request);
 
             return await Task.FromResult(response.Data);
@@ -51,8 +51,8 @@ namespace Core.Utils.RestApi
         public static async Task<DeactivateResponse> DeactivatePublicKey(string email)
         {
             var request = new RestRequest("deactivate/{email}/{validate}", Method.GET);
-            request.AddUrlSegment(segmentName: "email", value: email);
-            request.AddUrlSegment(segmentName: "validate", value: "YOUR_VALIDATION_KEY");
+            request.AddUrlSegment("email", email);
+            request.AddUrlSegment("validate", "YOUR_VALIDATION_KEY");
             var response = await s_Client.ExecuteTaskAsync<DeactivateResponse>(request);
 
             return await Task.FromResult(response.Data);

@@ -42,19 +42,19 @@ namespace Tests
             key.createKeyHenry("reader@mail.example", "1234");
             var a = NewFile(_dir, "a.txt", "for the key");
 
-            var stream = Header("1.1", key.UID, sDocRestApiHash("reader@mail.example"));
+            var stream = Header("1.1", key.UID, MailHash);
             var writer = new DocGen(stream, key) { Files = new List<cDocument> { a } };
             writer.Encrypt();
 
             var doc = new DocGen(new MemoryStream(stream.ToArray()), key);
             Assert.Equal(DocGen.CrypType.key, doc.Type);
             Assert.Equal(key.UID, doc.UID);
-            Assert.Equal(sDocRestApiHash("reader@mail.example"), doc.ToMail);
+            Assert.Equal(MailHash, doc.ToMail);
             Assert.Single(doc.Files);
             Assert.Equal("for the key", Text(doc.Decrypt(new MemoryStream(stream.ToArray()), a.Fullname, false)));
         }
 
-        private static string sDocRestApiHash(string mail) => Core.Utils.RestApi.sDocRestApi.GetEmailHash(mail);
+        private static readonly string MailHash = new cSupport().createHash("reader@mail.example");
 
         [Fact]
         public void CertificateDocumentIsDecryptedWithTheCertificate()

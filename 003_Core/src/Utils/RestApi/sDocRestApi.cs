@@ -5,7 +5,8 @@ namespace Core.Utils.RestApi
 {
     public static class sDocRestApi
     {
-        static RestClient s_Client = new RestClient("https://webapi.example/api");
+        // The key server's address; SDOC_KEYSERVER points it elsewhere, e.g. at the stand-in on 127.0.0.1.
+        static RestClient s_Client = new RestClient(System.Environment.GetEnvironmentVariable("SDOC_KEYSERVER") ?? "https://webapi.example/api");
 
         public static string GetEmailHash(string email)
         {

@@ -27,14 +27,15 @@ namespace sDocReader.Droid
 			base.OnResume();
 			StartActivity(new Intent(Application.Context, typeof(MainActivity)));
 
-			// Only an ActionView intent is read below. Any other action just starts MainActivity.
+			// A viewed (ActionView) or shared (ActionSend, in ExtraStream) document is read below. Any
+			// other action just starts MainActivity.
 			if (Intent != null)
 			{
-				if (Intent.Action == Intent.ActionView)
+				if (Intent.Action == Intent.ActionView || Intent.Action == Intent.ActionSend)
 				{
 					Android.Net.Uri uri = Intent.GetParcelableExtra(Intent.ExtraStream) as Android.Net.Uri;
 					string subject = Intent.GetStringExtra(Intent.ExtraSubject);
-					Android.Net.Uri dataUri = Intent.Data;
+					Android.Net.Uri dataUri = Intent.Data ?? uri;
 
 					var inputStream = ContentResolver.OpenInputStream(dataUri);
 					var ms = new MemoryStream();

@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using Plugin.Iconize;
-using Plugin.Permissions.Abstractions;
 using Xamarin.Forms;
 
 namespace sDocReader.Views

@@ -11,6 +11,8 @@ using sDocReader.Controls;
 using Xamarin.Forms.Platform.Android;
 using WebView = Android.Webkit.WebView;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(SDWebView), typeof(sDocReader.Droid.Renderers.SDWebViewRenderer))]
+
 namespace sDocReader.Droid.Renderers
 {
 	public class SDWebViewRenderer : WebViewRenderer

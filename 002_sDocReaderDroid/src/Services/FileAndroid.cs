@@ -13,6 +13,8 @@ using Java.Net;
 using Core.Services;
 using File = Java.IO.File;
 
+[assembly: Xamarin.Forms.Dependency(typeof(sDocReader.Droid.Services.FileAndroid))]
+
 namespace sDocReader.Droid.Services
 {
 	public class FileAndroid : IFileService

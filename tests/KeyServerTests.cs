@@ -28,18 +28,12 @@ namespace Tests
             Start(ValidationKey);
         }
 
-        public static Process StartServer(string address, string validationKey)
-        {
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KeyServer.exe");
-            var server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {address} {validationKey}") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine();
-            return server;
-        }
-
         public void Start(string validationKey)
         {
             Dispose();
-            _server = StartServer(Address, validationKey);
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KeyServer.exe");
+            _server = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Address} {validationKey}") { UseShellExecute = false, RedirectStandardOutput = true });
+            _server.StandardOutput.ReadLine();
         }
 
         public void Dispose()
@@ -52,7 +46,13 @@ namespace Tests
         }
     }
 
-    public class KeyServerTests : IClassFixture<KeyServerFixture>
+    [CollectionDefinition("key server")]
+    public class KeyServerCollection : ICollectionFixture<KeyServerFixture>
+    {
+    }
+
+    [Collection("key server")]
+    public class KeyServerTests
     {
         private readonly KeyServerFixture _server;
 

@@ -119,8 +119,18 @@ namespace AndroidDevice
         {
             Application.Current = application;
             application.DescendantAdded += (sender, e) => AddRenderer(activity, e.Element);
+            application.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Application.MainPage))
+                    ShowMainPage(activity, application);
+            };
+            ShowMainPage(activity, application);
+        }
+
+        private static void ShowMainPage(Context context, Application application)
+        {
             foreach (var element in Walk(application))
-                AddRenderer(activity, element);
+                AddRenderer(context, element);
         }
 
         /// <summary>Shows an element, as the platform does: it is enabled, and gets its renderer if one is registered.</summary>

@@ -520,6 +520,7 @@ namespace Core.Utils
             }
 
             // Files that are not marked keep their encrypted content.
+            cEncrypt me = new cEncrypt();
             var dic_cf = new Dictionary<string, string>();
             Stream input = _file ?? new FileStream(_filename, FileMode.Open, FileAccess.Read);
             input.Seek(0, SeekOrigin.Begin);
@@ -534,7 +535,7 @@ namespace Core.Utils
             {
                 if (d.Update)
                 {
-                    dic_cf.Remove(new cEncrypt().EncryptString128Bit(d.Fullname, _k));
+                    dic_cf.Remove(me.EncryptString128Bit(d.Fullname, _k));
                     d.LastModificationDate = new FileInfo(d.Fullname).LastWriteTime;
                     d.Update = false;
                 }
@@ -823,6 +824,7 @@ namespace Core.Utils
             MemoryStream ms = new MemoryStream();
             XmlWriter xw = XmlWriter.Create(ms, new XmlWriterSettings { Indent = true });
             xw.WriteStartElement("docs");
+            // The version of each CrypType, in the enum's order (pwd, key, cert, none, sDocInit).
             xw.WriteAttributeString("version", new[] { "1.0", "1.1", "1.2", "", "1.3" }[(int)_ctype]);
             if (_UID != null)
             {

@@ -108,6 +108,7 @@ namespace Prism.Navigation
 
         public async Task NavigateAsync(string name, NavigationParameters parameters = null)
         {
+            parameters = parameters ?? new NavigationParameters();
             var pages = name.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(_application.CreatePage).ToList();
             var navigationPage = _page?.Parent as NavigationPage;
             var from = navigationPage?.CurrentPage ?? _application.MainPage;
@@ -127,17 +128,18 @@ namespace Prism.Navigation
                     await navigationPage.PushAsync(page);
             }
 
-            (from?.BindingContext as INavigationAware)?.OnNavigatedFrom(parameters ?? new NavigationParameters());
+            (from?.BindingContext as INavigationAware)?.OnNavigatedFrom(parameters);
             foreach (var page in pages)
-                (page.BindingContext as INavigationAware)?.OnNavigatedTo(parameters ?? new NavigationParameters());
+                (page.BindingContext as INavigationAware)?.OnNavigatedTo(parameters);
         }
 
         public async Task GoBackAsync(NavigationParameters parameters = null)
         {
+            parameters = parameters ?? new NavigationParameters();
             var navigationPage = (NavigationPage)_page.Parent;
             await navigationPage.PopAsync();
-            (_page.BindingContext as INavigationAware)?.OnNavigatedFrom(parameters ?? new NavigationParameters());
-            (navigationPage.CurrentPage.BindingContext as INavigationAware)?.OnNavigatedTo(parameters ?? new NavigationParameters());
+            (_page.BindingContext as INavigationAware)?.OnNavigatedFrom(parameters);
+            (navigationPage.CurrentPage.BindingContext as INavigationAware)?.OnNavigatedTo(parameters);
         }
     }
 }

@@ -131,7 +131,7 @@ namespace Tests
         {
             Register("reader@mail.example", "4321");
             var key = new DocKey();
-            Assert.True(key.LoadKey(Stored("PrivateKey"), "4321", Stored("UID")));
+            Assert.True(key.LoadKey(Path.Combine(_home, "key.pkf"), "4321", Stored("UID")));
             var stream = Header("1.1", key.UID);
             new DocGen(stream, key) { Files = new List<cDocument> { NewFile(_home, "a.txt", "a") } }.Encrypt();
             var path = Path.Combine(_home, "key.sdoc");
@@ -147,6 +147,12 @@ namespace Tests
         {
             var doc = Document(NewFile(_home, "a.txt", "a"));
             Assert.Contains("ALERT report.sdoc: The password is wrong.", Run("enter 1 wrong;press OK", doc));
+
+            var init = Header("1.3", "init-uid");
+            new DocGen(init, "pw") { Files = new List<cDocument> { NewFile(_home, "b.txt", "b") } }.Encrypt();
+            var path = Path.Combine(_home, "init.sdoc");
+            File.WriteAllBytes(path, init.ToArray());
+            Assert.Contains("ALERT init.sdoc: The password is wrong.", LastScreen(Run("enter 1 other;press OK;tap 1", path)));
 
             File.WriteAllText(doc, File.ReadAllText(doc).Replace("date=\"621040608000000000\"", "date=\"630000000000000000\""));
             var screen = Run("", doc);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
@@ -33,6 +34,17 @@ namespace Tests
             Assert.Equal("", doc.Files[0].Remark);
             Assert.Equal("first file", Text(doc.Decrypt(new MemoryStream(bytes), a.Fullname, false)));
             Assert.Equal("%PDF second", Text(doc.Decrypt(new MemoryStream(bytes), b.Fullname, false)));
+
+            // One stream serves the list, the check and each file in turn.
+            var stream = new MemoryStream(bytes);
+            var again = new DocGen(stream, "secret");
+            Assert.Equal(2, again.Files.Count);
+            Assert.True(again.Validate());
+            Assert.Equal("first file", Text(again.Decrypt(stream, a.Fullname, false)));
+            Assert.Equal("%PDF second", Text(again.Decrypt(stream, b.Fullname, false)));
+
+            var umlauts = PasswordDocument("Grüße", a);
+            Assert.Equal("first file", Text(new DocGen(new MemoryStream(umlauts), "Grüße").Decrypt(new MemoryStream(umlauts), a.Fullname, false)));
         }
 
         [Fact]
@@ -87,7 +99,7 @@ namespace Tests
             Assert.Single(doc.Files);
             Assert.Equal(DocGen.CrypType.sDocInit, doc.Type);
             Assert.Equal("initial", Text(doc.Decrypt(new MemoryStream(stream.ToArray()), a.Fullname, false)));
-            Assert.NotEqual("initial", Text(new DocGen(new MemoryStream(stream.ToArray()), "other").Decrypt(new MemoryStream(stream.ToArray()), a.Fullname, false)));
+            Assert.ThrowsAny<CryptographicException>(() => new DocGen(new MemoryStream(stream.ToArray()), "other").Decrypt(new MemoryStream(stream.ToArray()), a.Fullname, false));
         }
 
         [Fact]
@@ -104,6 +116,10 @@ namespace Tests
             Assert.False(changed.Outdateded);
 
             Assert.False(new DocGen(new MemoryStream(Encoding.UTF8.GetBytes(xml.Replace("<docs version=\"1.0\"", "<docs version=\"9\"")))).FileOK);
+
+            var path = Path.Combine(_dir, "empty.sdoc");
+            File.WriteAllBytes(path, PasswordDocument("pw"));
+            Assert.Empty(new DocGen(path).Files);
         }
 
         [Fact]
@@ -126,6 +142,9 @@ namespace Tests
                 doc.FindUpdateableFiles();
                 doc.AddNewFile(c);
                 doc.RemoveFile(files[1]);
+                var d = NewFile(_dir, "d.txt", "d");
+                doc.AddNewFile(d);
+                doc.RemoveFile(new cDocument(d.Fullname, "d.txt", _dir, "", "", DateTime.Now));
                 Assert.True(doc.NeedsUpdate);
                 doc.UpdateFiles();
                 Assert.False(doc.NeedsUpdate);
@@ -169,17 +188,19 @@ namespace Tests
             var path = Path.Combine(_dir, "key.pkf");
             var created = new DocKey(path, (Stream)null);
             created.createKey("Reader@Mail.example", "1234");
-            var xml = File.ReadAllText(path);
+            var second = new DocKey(path, (Stream)null);
+            second.createKey("other@mail.example", "1234");
 
             var key = new DocKey();
-            Assert.True(key.LoadKey(xml, "1234", created.UID));
+            Assert.True(key.LoadKey(path, "1234", created.UID));
             Assert.Equal(created.Key, key.Key);
             Assert.Equal("reader@mail.example", key.MailAdress);
             Assert.True(key.PublicAdress);
-            Assert.False(new DocKey().LoadKey(xml, "4321", created.UID));
-            Assert.False(new DocKey().LoadKey(xml, "1234", "another-uid"));
-            Assert.True(key.CheckPIN("1234", xml));
-            Assert.False(key.CheckPIN("0000", xml));
+            Assert.True(new DocKey().LoadKey(path, "1234", second.UID));
+            Assert.False(new DocKey().LoadKey(path, "4321", created.UID));
+            Assert.False(new DocKey().LoadKey(path, "1234", "another-uid"));
+            Assert.True(key.CheckPIN("1234", path));
+            Assert.False(key.CheckPIN("0000", path));
         }
 
         [Fact]
@@ -192,7 +213,7 @@ namespace Tests
             key.AddKey(path, "reader@mail.example", "1234", key.Key);
 
             var loaded = new DocKey();
-            Assert.True(loaded.LoadKey(File.ReadAllText(path), "1234", key.UID));
+            Assert.True(loaded.LoadKey(path, "1234", key.UID));
             Assert.False(loaded.PublicAdress);
             Assert.Equal(key.PublicKey, loaded.PublicKey);
 
@@ -240,6 +261,7 @@ namespace Tests
             perm.Add(cPermission.Permission.AllowFileUpdate);
             perm.Add(cPermission.Permission.Print);
             Assert.Equal("719", perm.ToString());
+            Assert.Equal("719", $"{perm}");
 
             var read = new cPermission(perm.ToString());
             Assert.True(read.Contains(cPermission.Permission.AllowFileUpdate));
@@ -259,9 +281,23 @@ namespace Tests
         }
 
         [Fact]
+        public void StringsComeBackWholeAndAWrongKeyIsRefused()
+        {
+            var enc = new cEncrypt();
+            var dec = new cDecrypt();
+            Assert.Equal("", dec.DecryptString128Bit(enc.EncryptString128Bit("", "key"), "key"));
+            Assert.Equal("ab", dec.DecryptString128Bit(enc.EncryptString128Bit("a\0b", "key"), "key"));
+            Assert.Equal("Grüße", dec.DecryptString(enc.EncryptString("Grüße", "key"), "key"));
+            Assert.Equal("text", dec.DecryptString128Bit(enc.EncryptString128Bit("text", "Schlüssel"), "Schlüssel"));
+            Assert.ThrowsAny<CryptographicException>(() => dec.DecryptString128Bit(enc.EncryptString128Bit("text", "key"), "other"));
+            Assert.ThrowsAny<CryptographicException>(() => dec.DecryptString(enc.EncryptString("text", "key"), "other"));
+        }
+
+        [Fact]
         public void SettingsKeyFileAndRecentListsAreRead()
         {
             var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\sdoc";
+            File.Delete(folder + @"\key.pkf");
             var support = new cSupport { Recent = new List<string> { "one", "two", "three" }, RecentAdded = new List<string> { "added" } };
             support.SaveSettings(2);
             Assert.Equal(new[] { "one", "two" }, File.ReadAllLines(folder + @"\recent.lst"));

@@ -1,10 +1,12 @@
 using System;
 using Acr.UserDialogs;
+using Core.Services;
 using Core.Utils;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Navigation;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 
 namespace sDocReader.ViewModels
 {
@@ -35,11 +37,11 @@ namespace sDocReader.ViewModels
                 return;
             }
 
-            // The initial key that App stores holds no key of the user's own, so it never loads.
+            // The key file is written when the user registers; before that no key of the user's own loads.
             bool loaded;
             try
             {
-                loaded = new DocKey().LoadKey(await SecureStorage.GetAsync("PrivateKey"), PIN, await SecureStorage.GetAsync("UID"));
+                loaded = new DocKey().LoadKey(DependencyService.Get<IFileService>().GetLocalFilePath("key.pkf"), PIN, await SecureStorage.GetAsync("UID"));
             }
             catch (Exception)
             {

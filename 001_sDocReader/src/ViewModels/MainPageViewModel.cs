@@ -93,7 +93,7 @@ namespace sDocReader.ViewModels
                     bool loaded;
                     try
                     {
-                        loaded = key.LoadKey(await SecureStorage.GetAsync("PrivateKey"), await SecureStorage.GetAsync("PIN"), header.UID);
+                        loaded = key.LoadKey(_fileService.GetLocalFilePath("key.pkf"), await SecureStorage.GetAsync("PIN"), header.UID);
                     }
                     catch (Exception)
                     {
@@ -174,7 +174,16 @@ namespace sDocReader.ViewModels
             }
 
             var document = _files[file.Index];
-            var content = _doc.Decrypt(new MemoryStream(_document), document.Fullname, document.AlternativView);
+            byte[] content;
+            try
+            {
+                content = _doc.Decrypt(new MemoryStream(_document), document.Fullname, document.AlternativView);
+            }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                await UserDialogs.Instance.AlertAsync("The password is wrong.", _fileName);
+                return;
+            }
             if (Path.GetExtension(document.DisplayName).ToLowerInvariant() == ".pdf")
             {
                 var path = _fileService.WriteFile(document.DisplayName, content);

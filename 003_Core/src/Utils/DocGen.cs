@@ -22,7 +22,14 @@ namespace Core.Utils
             {
                 if (_lst_docs.Count == 0)
                 {
-                    readXMLDoc(_file);
+                    if (_file == null)
+                    {
+                        readXMLDoc(_filename);
+                    }
+                    else
+                    {
+                        readXMLDoc(_file);
+                    }
                 }
                 return _lst_docs;
             }
@@ -276,8 +283,9 @@ namespace Core.Utils
             string str_hashFile;
             Int64 lng_date = -1;
 
-            XmlTextReader xread = new XmlTextReader(_file);
-            xread.XmlResolver = null;
+            // The header is read from the start, and closing the reader leaves the stream open.
+            _file.Seek(0, SeekOrigin.Begin);
+            XmlReader xread = XmlReader.Create(_file, new XmlReaderSettings { XmlResolver = null });
             xread.ReadToFollowing("docs");
             lng_date = Convert.ToInt64(xread.GetAttribute("date"));
             str_hashFile = xread.GetAttribute("FileHash");
@@ -342,8 +350,14 @@ namespace Core.Utils
 
                             byte[] iv = null;
 
-                            buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd + cs.createHash(_pwd + "%"), iv);
-
+                            if (UseAlternativView)
+                            {
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd + cs.createHash(_pwd + "%"), iv);
+                            }
+                            if (!UseAlternativView)
+                            {
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd + cs.createHash(_pwd + "%"), iv);
+                            }
                             break;
                         case CrypType.key:
 
@@ -374,6 +388,19 @@ namespace Core.Utils
 
 
                             break;
+                        case CrypType.sDocInit:
+
+                            byte[] ivv = null;
+
+                            if (UseAlternativView)
+                            {
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd, ivv);
+                            }
+                            if (!UseAlternativView)
+                            {
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd, ivv);
+                            }
+                            break;
                     }
                     break;
                 }
@@ -396,7 +423,8 @@ namespace Core.Utils
         {
             File.Seek(0, SeekOrigin.Begin);
 
-            XmlReader xr = new XmlTextReader(File) { XmlResolver = null };
+            // Closing the reader leaves the caller's stream open for the next file.
+            XmlReader xr = XmlReader.Create(File, new XmlReaderSettings { XmlResolver = null });
             cDecrypt crypT = new cDecrypt();
             cEncrypt crypt = new cEncrypt();
 
@@ -562,7 +590,7 @@ namespace Core.Utils
             {
                 if (d.Fullname == Document.Fullname)
                 {
-                    _lst_new.Remove(Document);
+                    _lst_new.Remove(d);
                     return;
                 }
             }
@@ -758,7 +786,12 @@ namespace Core.Utils
             }
             else if (_ctype == CrypType.sDocInit)
             {
-                _pwd += me.EncryptString128Bit(_author, _k);
+                // The creator's part is added once, also when the list is read again.
+                string str_c = me.EncryptString128Bit(_author, _k);
+                if (_pwd == null || !_pwd.EndsWith(str_c))
+                {
+                    _pwd += str_c;
+                }
             }
 
             str_h = xr.GetAttribute("F");

@@ -185,7 +185,7 @@ namespace Core.Utils
         public bool CheckPIN(string PIN, string KeyFile)
         {
             var xmlDocument = new XmlDocument();
-            xmlDocument.LoadXml(KeyFile);
+            xmlDocument.Load(KeyFile);
             var pinNode = xmlDocument.DocumentElement.SelectSingleNode("Item");
             var rs = new cSupport().createHash(PIN) == pinNode.Attributes["File"].Value;
 
@@ -199,7 +199,7 @@ namespace Core.Utils
             _rsa = new RSACryptoServiceProvider();
             var hashPIN = helper.createHash(_pin);
 
-            xmlDocument.LoadXml(_fileName);
+            xmlDocument.Load(_fileName);
             var pinNode = xmlDocument.DocumentElement.SelectSingleNode("Item");
             if (hashPIN != pinNode.Attributes["File"].Value)
                 return false;
@@ -314,13 +314,13 @@ namespace Core.Utils
         {
             var xmlDocument = new XmlDocument();
 
-            if (!string.IsNullOrEmpty(_fileName))
+            if (!File.Exists(_fileName))
             {
                 XmlNode node = xmlDocument.CreateElement("Keys");
                 xmlDocument.AppendChild(node);
             }
             else
-                xmlDocument.LoadXml(_fileName);
+                xmlDocument.Load(_fileName);
 
             return xmlDocument;
         }

@@ -32,6 +32,8 @@ namespace Core.Utils
                 vstrDecryptionKey = vstrDecryptionKey + StrDup(m, 'X');
             }
             byte[] bytKey = Encoding.UTF8.GetBytes(vstrDecryptionKey.ToCharArray());
+            // A character may take more than one byte; the key keeps its first 32 bytes.
+            Array.Resize(ref bytKey, 32);
 
             byte[] vbytresult = new byte[bytEncrypted.Length + 1];
 
@@ -49,8 +51,9 @@ namespace Core.Utils
                 objMemoryStreamInput.Close();
                 objCryptoStreamInput.Close();
             }
-            catch (Exception E)
+            catch (NotSupportedException E)
             {
+                // FlushFinalBlock throws once the read has reached the end; a wrong key or bad padding is not caught.
             }
             return vbytresult;
         }
@@ -77,6 +80,8 @@ namespace Core.Utils
                 vstrDecryptionKey = vstrDecryptionKey + StrDup(m, 'X');
             }
             byte[] bytKey = Encoding.UTF8.GetBytes(vstrDecryptionKey.ToCharArray());
+            // A character may take more than one byte; the key keeps its first 32 bytes.
+            Array.Resize(ref bytKey, 32);
 
             byte[] vbytresult = new byte[bytEncrypted.Length + 1];
 
@@ -93,8 +98,9 @@ namespace Core.Utils
                 objMemoryStreamInput.Close();
                 objCryptoStreamInput.Close();
             }
-            catch (Exception E)
+            catch (NotSupportedException E)
             {
+                // FlushFinalBlock throws once the read has reached the end; a wrong key or bad padding is not caught.
             }
 
             return StripNullCharacters(Encoding.UTF8.GetString(vbytresult));
@@ -138,20 +144,21 @@ namespace Core.Utils
                 objMemoryStreamInput.Close();
                 objCryptoStreamInput.Close();
             }
-            catch (Exception E)
+            catch (NotSupportedException E)
             {
+                // FlushFinalBlock throws once the read has reached the end; a wrong key or bad padding is not caught.
             }
 
-            return StripNullCharacters(Encoding.ASCII.GetString(vbytresult));
+            return StripNullCharacters(Encoding.UTF8.GetString(vbytresult));
         }
 
         private string StripNullCharacters(string vstrStringWithNulls)
         {
 
-            int intPosition = 1;
+            int intPosition = 0;
             string strStringWithOutNulls = vstrStringWithNulls;
             intPosition = vstrStringWithNulls.IndexOf("\0", intPosition);
-            if (intPosition > 0)
+            if (intPosition >= 0)
             {
                 strStringWithOutNulls = strStringWithOutNulls.Substring(0, intPosition);
             }

@@ -42,6 +42,8 @@ namespace Core.Utils
                 vstrEncryptionKey = vstrEncryptionKey + StrDup(m, 'X');
             }
             byte[] bytKey = System.Text.Encoding.UTF8.GetBytes(vstrEncryptionKey.ToCharArray());
+            // A character may take more than one byte; the key keeps its first 32 bytes.
+            Array.Resize(ref bytKey, 32);
 
             //Create objRijndaelManaged object 
             RijndaelManaged objRijndaelManaged = new RijndaelManaged();
@@ -65,6 +67,7 @@ namespace Core.Utils
             }
             catch (Exception E)
             {
+                throw;
             }
 
             string s_ret = null;
@@ -103,6 +106,8 @@ namespace Core.Utils
                 vstrEncryptionKey = vstrEncryptionKey + StrDup(m, 'X');
             }
             byte[] bytKey = System.Text.Encoding.UTF8.GetBytes(vstrEncryptionKey.ToCharArray());
+            // A character may take more than one byte; the key keeps its first 32 bytes.
+            Array.Resize(ref bytKey, 32);
             RijndaelManaged objRijndaelManaged = new RijndaelManaged();
 
             byte[] bytEncrypted = null;
@@ -124,6 +129,7 @@ namespace Core.Utils
             }
             catch (Exception E)
             {
+                throw;
             }
 
             return Convert.ToBase64String(bytEncrypted);
@@ -134,7 +140,7 @@ namespace Core.Utils
 
             MemoryStream objMemoryStream = new MemoryStream();
             vstrTextToBeEncrypted = StripNullCharacters(vstrTextToBeEncrypted);
-            byte[] bytValue = System.Text.Encoding.ASCII.GetBytes(vstrTextToBeEncrypted.ToCharArray());
+            byte[] bytValue = System.Text.Encoding.UTF8.GetBytes(vstrTextToBeEncrypted.ToCharArray());
 
 
             //Set encryption key
@@ -173,6 +179,7 @@ namespace Core.Utils
             }
             catch (Exception E)
             {
+                throw;
             }
 
             return Convert.ToBase64String(bytEncrypted);
@@ -186,10 +193,10 @@ namespace Core.Utils
 
             while (intPosition > 0)
             {
-                intPosition = vstrStringWithNulls.IndexOf("\0", intPosition, System.StringComparison.OrdinalIgnoreCase);
+                intPosition = strStringWithOutNulls.IndexOf("\0", System.StringComparison.OrdinalIgnoreCase) + 1;
                 if (intPosition > 0)
                 {
-                    strStringWithOutNulls = strStringWithOutNulls.Substring(intPosition - 1) + strStringWithOutNulls.Substring(strStringWithOutNulls.Length - 1 - (strStringWithOutNulls.Length - intPosition));
+                    strStringWithOutNulls = strStringWithOutNulls.Substring(0, intPosition - 1) + strStringWithOutNulls.Substring(intPosition);
                 }
 
                 if (intPosition > strStringWithOutNulls.Length)

@@ -40,7 +40,7 @@ namespace Core.Utils
             _lst_perms.Remove(PermissionItem);
         }
 
-        public new string ToString()
+        public override string ToString()
         {
             return crypt();
         }

@@ -40,6 +40,7 @@ namespace sDocReader.Droid
 					var inputStream = ContentResolver.OpenInputStream(dataUri);
 					var ms = new MemoryStream();
 					inputStream.CopyTo(ms);
+					inputStream.Close();
 
 					string documentsPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
@@ -47,6 +48,7 @@ namespace sDocReader.Droid
 					// previous one.
 					string tempPath = System.IO.Path.Combine(documentsPath, "tempSdoc.xml");
 					System.IO.File.WriteAllBytes(tempPath, ms.ToArray());
+					ms.Close();
 
 					// This runs only after the copy succeeds. If reading the URI throws, the
 					// previously stored name stays.

@@ -355,6 +355,8 @@ namespace Java.IO
         public Task WriteAsync(byte[] buffer) => Stream.WriteAsync(buffer, 0, buffer.Length);
 
         public Task FlushAsync() => Stream.FlushAsync();
+
+        public void Close() => Stream.Close();
     }
 
     public class FileOutputStream : OutputStream

@@ -57,6 +57,7 @@ namespace sDocReader.Droid.Services
 
 			await stream.WriteAsync(array);
 			await stream.FlushAsync();
+			stream.Close();
 
 			if (myFile.Exists())
 			{

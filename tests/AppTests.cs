@@ -26,7 +26,7 @@ namespace Tests
 
         private string Run(string commands, params string[] arguments)
         {
-            var output = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("002_sDocReaderDroid", "bin"));
+            var output = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("sDocReader.Droid", "bin"));
             var device = Path.Combine(output, "AndroidDevice.exe");
             var info = new ProcessStartInfo("mono", $"\"{device}\" \"{Path.Combine(output, "sDocReaderDroid.dll")}\" " + string.Join(" ", arguments))
             {

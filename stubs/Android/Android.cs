@@ -1,5 +1,5 @@
 // Stand-in for the Android device: the Mono.Android, Java and support-library members that the
-// Android head (002_sDocReaderDroid) calls, working on this machine's files. Activities start
+// Android head (sDocReader.Droid) calls, working on this machine's files. Activities start
 // through the Launcher, which plays the device's part; the app's manifest, resources and assets
 // are read from the app's output folder.
 using System;

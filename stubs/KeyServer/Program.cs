@@ -1,4 +1,4 @@
-// Stand-in for the key server that sDocRestApi (003_Core/src/Utils/RestApi) talks to, which can't be
+// Stand-in for the key server that sDocRestApi (Core/src/Utils/RestApi) talks to, which can't be
 // reached here. It serves exactly the calls the client makes, in the JSON that RestSharp writes and
 // reads, and keeps the keys in memory:
 //   POST Key, GET GetKey/{hash}, GET GetStatus/{uid}, GET CheckKey/{hash},

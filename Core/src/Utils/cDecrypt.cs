@@ -12,7 +12,7 @@ namespace Core.Utils
             public byte[] DecryptString128Bit(string vstrStringToBeDecrypted, string vstrDecryptionKey, byte[] Passcode)
         {
 
-            byte[] IV = new byte[(16)] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
+            byte[] IV = new byte[16] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
 
             RijndaelManaged objRijndaelManaged = new RijndaelManaged();
             //Convert string to byte array 
@@ -60,7 +60,7 @@ namespace Core.Utils
 
         public string DecryptString128Bit(string vstrStringToBeDecrypted, string vstrDecryptionKey)
         {
-            byte[] IV = new byte[(16)] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
+            byte[] IV = new byte[16] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
 
             RijndaelManaged objRijndaelManaged = new RijndaelManaged();
             //Convert string to byte array 
@@ -108,7 +108,7 @@ namespace Core.Utils
 
         public string DecryptString(string vstrStringToBeDecrypted, string vstrDecryptionKey)
         {
-            byte[] IV = new byte[(16)] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
+            byte[] IV = new byte[16] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
 
             RijndaelManaged objRijndaelManaged = new RijndaelManaged();
             //Convert string to byte array 
@@ -212,7 +212,7 @@ namespace Core.Utils
             {
                 int read = 0;
                 int total = 0;
-                int M_BufferSize = (int)(Math.Round((RMCrypto.BlockSize / 8.0)));
+                int M_BufferSize = RMCrypto.BlockSize / 8;
                 byte[] buffer = new byte[M_BufferSize];
                 total = 0;
                 inFs.Seek(startC, SeekOrigin.Begin);
@@ -248,10 +248,9 @@ namespace Core.Utils
         }
         public byte[] Decrypt(X509Certificate2 Certificate, ref string Base64String)
         {
-            var privateRSA = new RSACryptoServiceProvider();
             var AESManaged = new AesManaged();
 
-            privateRSA = (RSACryptoServiceProvider)Certificate.PrivateKey;
+            var privateRSA = (RSACryptoServiceProvider)Certificate.PrivateKey;
             AESManaged.KeySize = 256;
             AESManaged.BlockSize = 128; // (AES requirement)
             AESManaged.Mode = CipherMode.CBC; //(adds support for IV)
@@ -278,9 +277,9 @@ namespace Core.Utils
 
 
             //Array to hold encrypted 
-            byte[] KeyEncrypted = new byte[(lenK - 1 + 1)];
+            byte[] KeyEncrypted = new byte[lenK];
             //Array to hold IV
-            byte[] IV = new byte[lenIV - 1 + 1];
+            byte[] IV = new byte[lenIV];
 
             inFs.Seek(8, SeekOrigin.Begin);
             inFs.Read(KeyEncrypted, 0, lenK);
@@ -297,7 +296,7 @@ namespace Core.Utils
             // Write the decrypted cipher content to a memory stream
             int read = 0;
             int total = 0;
-            int M_BufferSize = (int)(Math.Round((AESManaged.BlockSize / 8.0)));
+            int M_BufferSize = AESManaged.BlockSize / 8;
             byte[] buffer = new byte[M_BufferSize + 1];
             total = 0;
             inFs.Seek(startC, SeekOrigin.Begin);

@@ -22,7 +22,7 @@ namespace Core.Utils
         }
         public string EncryptString128Bit(byte[] BytesToBeEncrypted, string vstrEncryptionKey)
         {
-            byte[] IV = new byte[(16)] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
+            byte[] IV = new byte[16] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
 
             MemoryStream objMemoryStream = new MemoryStream();
             string strText = "";
@@ -87,7 +87,7 @@ namespace Core.Utils
         }
         public string EncryptString128Bit(string vstrTextToBeEncrypted, string vstrEncryptionKey)
         {
-            byte[] IV = new byte[(16)] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
+            byte[] IV = new byte[16] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
 
             MemoryStream objMemoryStream = new MemoryStream();
             vstrTextToBeEncrypted = StripNullCharacters(vstrTextToBeEncrypted);
@@ -136,7 +136,7 @@ namespace Core.Utils
         }
         public string EncryptString(string vstrTextToBeEncrypted, string vstrEncryptionKey)
         {
-            byte[] IV = new byte[(16)] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
+            byte[] IV = new byte[16] { 121, 241, 10, 1, 132, 74, 11, 39, 255, 91, 45, 78, 14, 211, 22, 62 };
 
             MemoryStream objMemoryStream = new MemoryStream();
             vstrTextToBeEncrypted = StripNullCharacters(vstrTextToBeEncrypted);
@@ -240,7 +240,7 @@ namespace Core.Utils
             {
                 int read = 0;
                 int total = 0;
-                int M_BufferSize = (int)(Math.Round((RMCrypto.BlockSize / 8.0)));
+                int M_BufferSize = RMCrypto.BlockSize / 8;
                 byte[] buffer = new byte[M_BufferSize];
                 int streamsize = 0;
 
@@ -273,7 +273,7 @@ namespace Core.Utils
 
             var transform = AESManaged.CreateEncryptor();
 
-            var AESKeyFormatter = new RSAPKCS1KeyExchangeFormatter((AsymmetricAlgorithm)publicRSA);
+            var AESKeyFormatter = new RSAPKCS1KeyExchangeFormatter(publicRSA);
             byte[] encryptedKey = AESKeyFormatter.CreateKeyExchange(AESManaged.Key, AESManaged.GetType());
             byte[] LenK = new byte[4];
             byte[] LenIV = new byte[4];
@@ -301,7 +301,7 @@ namespace Core.Utils
             int read = 0;
             int total = 0;
             // Read the fstream in 16 byte chungs
-            int M_BufferSize = (int)(Math.Round((AESManaged.BlockSize / 8.0)));
+            int M_BufferSize = AESManaged.BlockSize / 8;
             byte[] buffer = new byte[M_BufferSize + 1];
             int streamsize = 0;
 

@@ -339,7 +339,7 @@ namespace Core.Utils
 
             while (!xr.EOF)
             {
-                if (xr.GetAttribute("Filename") == str_hd.ToString())
+                if (xr.GetAttribute("Filename") == str_hd)
                 {
 
                     string str_x = "";
@@ -348,15 +348,13 @@ namespace Core.Utils
                     {
                         case CrypType.pwd:
 
-                            byte[] iv = null;
-
                             if (UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd + cs.createHash(_pwd + "%"), iv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd + cs.createHash(_pwd + "%"), null);
                             }
                             if (!UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd + cs.createHash(_pwd + "%"), iv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd + cs.createHash(_pwd + "%"), null);
                             }
                             break;
                         case CrypType.key:
@@ -390,15 +388,13 @@ namespace Core.Utils
                             break;
                         case CrypType.sDocInit:
 
-                            byte[] ivv = null;
-
                             if (UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd, ivv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd, null);
                             }
                             if (!UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd, ivv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd, null);
                             }
                             break;
                     }
@@ -436,7 +432,7 @@ namespace Core.Utils
 
             while (!xr.EOF)
             {
-                if (xr.GetAttribute("Filename") == str_hd.ToString())
+                if (xr.GetAttribute("Filename") == str_hd)
                 {
 
                     string str_x = "";
@@ -445,15 +441,13 @@ namespace Core.Utils
                     {
                         case CrypType.pwd:
 
-                            byte[] iv = null;
-
                             if (UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd + cs.createHash(_pwd + "%"), iv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd + cs.createHash(_pwd + "%"), null);
                             }
                             if (!UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd + cs.createHash(_pwd + "%"), iv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd + cs.createHash(_pwd + "%"), null);
                             }
                             break;
                         case CrypType.key:
@@ -487,15 +481,13 @@ namespace Core.Utils
                             break;
                         case CrypType.sDocInit:
 
-                            byte[] ivv = null;
-
                             if (UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd, ivv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("Alt"), _pwd, null);
                             }
                             if (!UseAlternativView)
                             {
-                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd, ivv);
+                                buf = crypT.DecryptString128Bit(xr.GetAttribute("CF"), _pwd, null);
                             }
                             break;
                     }
@@ -693,7 +685,7 @@ namespace Core.Utils
                 cd.Remark = myD.DecryptString128Bit(xr.GetAttribute("remark"), _k);
                 cd.Permission = new cPermission(xr.GetAttribute("Perms"));
                 cd.LastModificationDate = new DateTime(Convert.ToInt64(xr.GetAttribute("FileInfo")));
-                cd.Typ = (cDocument.CryptType)((int)_ctype);
+                cd.Typ = (cDocument.CryptType)_ctype;
                 _str_h += cd.Permission.ToString();
                 cd.Folder = xr.GetAttribute("folder");
                 cd.AlternativView = Convert.ToBoolean(Convert.ToInt16(xr.GetAttribute("AltView")));
@@ -813,7 +805,7 @@ namespace Core.Utils
                 cd.Remark = myD.DecryptString128Bit(xr.GetAttribute("remark"), _k);
                 cd.Permission = new cPermission(xr.GetAttribute("Perms"));
                 cd.LastModificationDate = new DateTime(Convert.ToInt64(xr.GetAttribute("FileInfo")));
-                cd.Typ = (cDocument.CryptType)((int)_ctype);
+                cd.Typ = (cDocument.CryptType)_ctype;
                 _str_h += cd.Permission.ToString();
                 cd.Folder = xr.GetAttribute("folder");
                 cd.AlternativView = Convert.ToBoolean(Convert.ToInt16(xr.GetAttribute("AltView")));

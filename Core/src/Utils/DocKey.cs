@@ -205,7 +205,7 @@ namespace Core.Utils
                 return false;
 
             var decrypter = new cDecrypt();
-            var blnRedult = false;
+            var blnResult = false;
             string key;
 
             foreach (XmlNode node in xmlDocument.DocumentElement.ChildNodes)
@@ -230,11 +230,11 @@ namespace Core.Utils
                 {
                 }
 
-                blnRedult = true;
+                blnResult = true;
                 break;
             }
 
-            return blnRedult;
+            return blnResult;
         }
 
         private void SaveToDisk()
@@ -244,14 +244,14 @@ namespace Core.Utils
 
         private string createNumber()
         {
-            var iCount = "";
+            var sNumber = "";
             var sMail = _mail;
             foreach (var ch in sMail)
             {
-                iCount += Convert.ToInt32(ch);
+                sNumber += Convert.ToInt32(ch);
             }
 
-            return iCount;
+            return sNumber;
         }
 
         private XmlDocument createDocument()

@@ -84,11 +84,11 @@ namespace Core.Utils
         public cDocument GetDocument(string Filename)
         {
             cDocument doc = new cDocument();
-            foreach (cDocument _loopVariable in _lst_docs)
+            foreach (cDocument document in _lst_docs)
             {
-                if (_loopVariable.Fullname == Filename)
+                if (document.Fullname == Filename)
                 {
-                    doc = _loopVariable;
+                    doc = document;
                     break;
                 }
             }

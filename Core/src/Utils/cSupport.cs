@@ -132,7 +132,7 @@ namespace Core.Utils
                     {
                         break;
                     }
-                    w.WriteLine(_lst_recent.ToArray()[i].ToString());
+                    w.WriteLine(_lst_recent[i]);
                 }
             }
             w.Close();
@@ -163,7 +163,7 @@ namespace Core.Utils
             StringBuilder sOutput = new StringBuilder(arrInput.Length);
             for (i = 0; i <= arrInput.Length - 1; i++)
             {
-                sOutput.Append(((byte)arrInput.GetValue(i)).ToString("X2"));
+                sOutput.Append(arrInput[i].ToString("X2"));
             }
 
             return sOutput.ToString();

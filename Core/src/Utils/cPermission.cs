@@ -64,40 +64,40 @@ namespace Core.Utils
         {
             int Out = System.Convert.ToInt32(Content) - 589;
 
-            if (Out >= 128)
+            if (Out >= (int)Permission.AllowFileUpdate)
             {
                 _lst_perms.Add(Permission.AllowFileUpdate);
-                Out = Out - 128;
+                Out = Out - (int)Permission.AllowFileUpdate;
             }
-            if (Out >= 64)
+            if (Out >= (int)Permission.Resend)
             {
                 _lst_perms.Add(Permission.Resend);
-                Out = Out - 64;
+                Out = Out - (int)Permission.Resend;
             }
-            if (Out >= 32)
+            if (Out >= (int)Permission.EditText)
             {
                 _lst_perms.Add(Permission.EditText);
-                Out = Out - 32;
+                Out = Out - (int)Permission.EditText;
             }
-            if (Out >= 16)
+            if (Out >= (int)Permission.EditComments)
             {
                 _lst_perms.Add(Permission.EditComments);
-                Out = Out - 16;
+                Out = Out - (int)Permission.EditComments;
             }
-            if (Out >= 8)
+            if (Out >= (int)Permission.EditRemarks)
             {
                 _lst_perms.Add(Permission.EditRemarks);
-                Out = Out - 8;
+                Out = Out - (int)Permission.EditRemarks;
             }
-            if (Out >= 4)
+            if (Out >= (int)Permission.Export)
             {
                 _lst_perms.Add(Permission.Export);
-                Out = Out - 4;
+                Out = Out - (int)Permission.Export;
             }
-            if (Out >= 2)
+            if (Out >= (int)Permission.Print)
             {
                 _lst_perms.Add(Permission.Print);
-                Out = Out - 2;
+                Out = Out - (int)Permission.Print;
             }
         }
 
@@ -106,31 +106,31 @@ namespace Core.Utils
             int Out = 589;
             if(_lst_perms.Contains(Permission.AllowFileUpdate))
             {
-                Out +=128;
+                Out +=(int)Permission.AllowFileUpdate;
             }
             if(_lst_perms.Contains(Permission.Resend))
             {
-                Out +=64;
+                Out +=(int)Permission.Resend;
             }
             if(_lst_perms.Contains(Permission.EditText))
             {
-                Out +=32;
+                Out +=(int)Permission.EditText;
             }
             if(_lst_perms.Contains(Permission.EditComments))
             {
-                Out +=16;
+                Out +=(int)Permission.EditComments;
             }
             if(_lst_perms.Contains(Permission.EditRemarks))
             {
-                Out +=8;
+                Out +=(int)Permission.EditRemarks;
             }
             if(_lst_perms.Contains(Permission.Export))
             {
-                Out +=4;
+                Out +=(int)Permission.Export;
             }
             if(_lst_perms.Contains(Permission.Print))
             {
-                Out +=2;
+                Out +=(int)Permission.Print;
             }
 
             return Out.ToString();

@@ -23,7 +23,7 @@ namespace Core.Utils.RestApi
             {
                 var cks = CheckKeyStatus.ServerError;
 
-                if (m_Result == -1)
+                if (m_Result == (int)CheckKeyStatus.NotFound)
                     cks = CheckKeyStatus.NotFound;
                 else if (m_Result >= 0)
                     cks = CheckKeyStatus.ExistsAndActive;

@@ -34,7 +34,6 @@ namespace sDocReader.Droid
 				if (Intent.Action == Intent.ActionView || Intent.Action == Intent.ActionSend)
 				{
 					Android.Net.Uri uri = Intent.GetParcelableExtra(Intent.ExtraStream) as Android.Net.Uri;
-					string subject = Intent.GetStringExtra(Intent.ExtraSubject);
 					Android.Net.Uri dataUri = Intent.Data ?? uri;
 
 					var inputStream = ContentResolver.OpenInputStream(dataUri);

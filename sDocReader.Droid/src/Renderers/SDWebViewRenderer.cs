@@ -40,7 +40,7 @@ namespace sDocReader.Droid.Renderers
 				this.Control.Settings.BuiltInZoomControls = true;
 
 				// Encoding keeps any '?' or '&' in the Uri inside the file parameter.
-				this.Control.LoadUrl($"file:///android_asset/pdfjs/web/viewer.html?file={string.Format("{0}", WebUtility.UrlEncode(webView.Uri))}");
+				this.Control.LoadUrl($"file:///android_asset/pdfjs/web/viewer.html?file={WebUtility.UrlEncode(webView.Uri)}");
 
 			}
 		}

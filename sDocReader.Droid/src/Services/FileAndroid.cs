@@ -74,10 +74,10 @@ namespace sDocReader.Droid.Services
 				// GetUriForFile throws.
 				intent.SetDataAndType(FileProvider.GetUriForFile(Android.App.Application.Context, Android.App.Application.Context.PackageName + ".providers.FileProvider", myFile), type);
 
-				Intent intent2 = Intent.CreateChooser(intent, "Choose an app");
+				Intent chooser = Intent.CreateChooser(intent, "Choose an app");
 				try
 				{
-					Android.App.Application.Context.StartActivity(intent2);
+					Android.App.Application.Context.StartActivity(chooser);
 				}
 				catch (Exception)
 				{
